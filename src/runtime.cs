@@ -13,7 +13,7 @@ namespace ArkLiveLauncher
 {
     internal static class Runtime
     {
-        private const string RuntimeUrl = "https://updates.example/downloads/ark-live-runtime.zip";
+        private static readonly string RuntimeUrl = Environment.GetEnvironmentVariable("ARK_LIVE_RUNTIME_URL") ?? "https://updates.example/downloads/ark-live-runtime.zip";
         private const int MoveFileDelayUntilReboot = 0x00000004;
         private const int StartupTimeoutSeconds = 30;
         private static Process child;

@@ -100,7 +100,7 @@ namespace ArkLiveLauncher
 
                 if (lastAttempt == null || !lastAttempt.Ready || lastAttempt.Process == null)
                 {
-                    var reason = lastAttempt != null && lastAttempt.ExitCode.HasValue ? FormatExitCode(lastAttempt.ExitCode.Value) : (lastAttempt != null && lastAttempt.TimedOut ? "тайм-аут запуска" : "неизвестная ошибка");
+                    var reason = lastAttempt != null && lastAttempt.TimedOut ? "тайм-аут запуска" : (lastAttempt != null && lastAttempt.ExitCode.HasValue ? FormatExitCode(lastAttempt.ExitCode.Value) : "неизвестная ошибка");
                     var logPath = lastAttempt != null ? lastAttempt.LogPath : launcherLog;
                     throw new InvalidOperationException(
                         "ARK Live не удалось открыть даже в режиме совместимости.\r\n\r\n" +

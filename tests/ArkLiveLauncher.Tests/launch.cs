@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -59,6 +60,17 @@ namespace ArkLiveLauncher.Tests
                 Ready = true;
                 if (ready != null) ready();
             });
+        }
+
+        public int StandInPid()
+        {
+            var pid = 0;
+            foreach (var log in Directory.GetFiles(Path.Combine(ArkRoot, "logs"), "native-*.log"))
+            {
+                var match = Regex.Match(File.ReadAllText(log), "stand-in pid=(\\d+)");
+                if (match.Success) pid = int.Parse(match.Groups[1].Value);
+            }
+            return pid;
         }
 
         public static byte[] BuildZip(string leftOut = null)
